@@ -302,7 +302,8 @@ namespace WashApp
             // other calls use.
             var response = await Task.Run(() => client.Execute<Element>(request));
 
-            if (response.ResponseStatus == ResponseStatus.Completed)
+            // RestSharp reports a 304 as Completed; it is handled with the transport errors below.
+            if (response.ResponseStatus == ResponseStatus.Completed && response.StatusCode != System.Net.HttpStatusCode.NotModified)
             {
                 if (response.StatusCode == System.Net.HttpStatusCode.OK)
                 {
