@@ -366,9 +366,7 @@ namespace WashApp
                             // Update changes only an existing row with this id. A contract not
                             // already stored by login is not added.
                             db.Update(con);
-                            // This is an assignment, not an append, so only the last contract
-                            // appears in the result.
-                            retStr = con.id.ToString() + "-" + con.balanceAmount + "-" + con.balanceCurrency + "\n";
+                            retStr += con.id.ToString() + "-" + con.balanceAmount + "-" + con.balanceCurrency + "\n";
                         }
                     }
                     else if (response.Data.resource == "whiteList")

@@ -68,7 +68,7 @@ namespace WashApp.Tests
             Assert.Equal("NotModified", await client.checkForUpdates(db, "userContract"));
             await client.BlueCodeAuthorization(db, "500", "120", "CB-1", "7");
             client.BlueCodeCharge(db, "123456");
-            await client.checkForUpdates(db, "userContract");
+            Assert.Equal($"91-{17.57m:N}-EUR\n92-{10.00m:N}-EUR\n", await client.checkForUpdates(db, "userContract"));
             Assert.Equal($"{10.00m:N}", db.Find<Contract>(92L).balanceAmount);
             Assert.Equal("NotModified", await client.checkForUpdates(db, "userContract"));
 
