@@ -58,7 +58,7 @@ namespace WashApp
                 db.InsertOrReplace(new Userdata { Username = username, VendorId = user["vendor"] });
 
                 Log.Info(Tag, "master data: " + client.loadMasterData(db));
-                paymentEnvironment = db.Find<AlverenRestClient.Vendor>(long.Parse(user["vendor"]))?.penv;
+                paymentEnvironment = db.Find<AlverenRestClient.Vendor>(client.currentVendorId)?.penv;
                 Log.Info(Tag, "payment environment: " + paymentEnvironment);
 
                 Log.Info(Tag, "contract update: " + await client.checkForUpdates(db, "userContract"));
