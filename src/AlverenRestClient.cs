@@ -79,15 +79,15 @@ namespace WashApp
                             // checkForUpdates reads the same resource as plain strings.
                             var whitelist = RestSharp.SimpleJson.DeserializeObject<List<WhitelistData>>(e.data);
                             // Rows are cleared only after the new list has been deserialized, so a
-                            // malformed payload throws before the old whitelist is lost. Every
-                            // entry is stored with action ADD.
+                            // malformed payload throws before the old whitelist is lost. Each
+                            // entry is stored with the action the server sent.
                             db.Execute("DELETE FROM "+nameof(WhitelistEntry));
 
                             foreach (var single in whitelist)
                             {
                                 var entry = new WhitelistEntry();
                                 entry.userId = single.entry;
-                                entry.action = "ADD";
+                                entry.action = single.action;
                                 db.Insert(entry);
                                 retValue += single.entry + " - ";
                             }
@@ -164,7 +164,7 @@ namespace WashApp
         }
 
         /// <summary>
-        /// The code here writes "ADD" or "DELETE" into action.
+        /// initWhitelist writes "ADD" or "DELETE" into action, checkForWhitelist the server's action.
         /// </summary>
         [Table("WhitelistEntry")]
         public class WhitelistEntry

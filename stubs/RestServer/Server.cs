@@ -100,13 +100,13 @@ namespace WashApp.RestServer
                     return Unless(ifNoneMatch, Element("vendor", data["vendors"]));
                 case "whiteList":
                     // checkForWhitelist reads elements of {action, entry}, checkForUpdates a single
-                    // element of plain entries: the one answer carries both.
+                    // element of the entries to add: the one answer carries both.
                     var list = data["whiteList"][query["vendor"] ?? ""];
                     if (list == null)
                     {
                         return Error(404, "unknown vendor " + query["vendor"], resource);
                     }
-                    var entries = list.AsArray().Select(e => (JsonNode)(string)e["entry"]).ToArray();
+                    var entries = list.AsArray().Where(e => (string)e["action"] == "ADD").Select(e => (JsonNode)(string)e["entry"]).ToArray();
                     var whiteList = Element("whiteList", new JsonArray(entries));
                     whiteList["elements"] = new JsonArray(Element("whiteList", list));
                     return Unless(ifNoneMatch, whiteList);

@@ -93,8 +93,9 @@ namespace WashApp.Tests
         {
             var client = Client();
             client.initWhitelist(db);
-            Assert.Equal("2BD38427 - FBC88427 - ", client.checkForWhitelist(db, "119"));
-            Assert.Equal(new[] { "2BD38427", "FBC88427" }, db.Table<WhitelistEntry>().Select(e => e.userId));
+            Assert.Equal("2BD38427 - FBC88427 - 23AEF7D7 - ", client.checkForWhitelist(db, "119"));
+            Assert.Equal(new[] { "2BD38427 ADD", "FBC88427 ADD", "23AEF7D7 DELETE" },
+                db.Table<WhitelistEntry>().Select(e => e.userId + " " + e.action));
             Assert.Equal("error: 404 - unknown vendor 999", client.checkForWhitelist(db, "999"));
         }
 

@@ -45,7 +45,7 @@ namespace WashApp.Tests
             Assert.Equal(("alice", "119"), (user.Username, user.VendorId));
             Assert.Equal(2, db.Table<Contract>().Count());
             Assert.Equal(3, db.Table<Vendor>().Count());
-            Assert.Equal(new[] { "2BD38427", "FBC88427" }, db.Table<WhitelistEntry>().Select(e => e.userId));
+            Assert.Equal(new[] { "2BD38427", "FBC88427", "23AEF7D7" }, db.Table<WhitelistEntry>().Select(e => e.userId));
             Assert.Equal("CB-7", db.Table<BlueCodeAuthData>().Single().cbId);
             Assert.Equal("1", MainActivity.paymentEnvironment);
         }
