@@ -497,9 +497,10 @@ namespace WashApp
             String slipDateTime = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz");
 
             var addVars = "vendorId=" + vendorId + "&amount=" + amount + "&currency=" + currency;
-            addVars = addVars + "&orderID=" + orderId + "&barcode=" + barcode + "&mcomToken=" + mcomToken;
+            addVars = addVars + "&orderID=" + orderId + "&barcode=" + HttpUtility.UrlEncode(barcode) + "&mcomToken=" + HttpUtility.UrlEncode(mcomToken);
             // slipDateTime is URL-encoded because its zzz offset, e.g. "+02:00", can start with
-            // '+', which a query string reads as a space.
+            // '+', which a query string reads as a space. The scanned barcode and the token are
+            // encoded so that no character of theirs ends or splits the query.
             addVars = addVars + "&slip=" + slipId + "&slipDateTime=" + HttpUtility.UrlEncode(slipDateTime);
 
             var request = new RestRequest("/api/rest/v2.0/blueCodeCharges?" + addVars, Method.GET);

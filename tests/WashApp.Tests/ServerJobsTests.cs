@@ -124,7 +124,8 @@ namespace WashApp.Tests
             Assert.Equal($"{20.07m:N}", charge["balance"]);
 
             await client.BlueCodeAuthorization(db, "250", "119", "CB-1", "7");
-            Assert.Equal("INVALID_BARCODE", client.BlueCodeCharge(db, "98A65")["errorCode"]);
+            // Unencoded, the '#' would end the query before the token.
+            Assert.Equal("INVALID_BARCODE", client.BlueCodeCharge(db, "98#65")["errorCode"]);
         }
 
         [Fact]
