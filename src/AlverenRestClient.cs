@@ -539,9 +539,8 @@ namespace WashApp
                 }
                 else
                 {
-                    // Assumes the error body still deserializes into a response with at least one
-                    // element. Any other body leaves Data or elements null, and this line throws.
-                    if (response.Data.elements[0].error != null)
+                    // An error body without elements is read as a plain {status, message} below.
+                    if (response.Data?.elements?.FirstOrDefault()?.error != null)
                     {
                         var blueCodeErrorResult = RestSharp.SimpleJson.DeserializeObject<BlueCodeError>(response.Data.elements[0].error);
 

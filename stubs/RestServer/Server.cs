@@ -81,7 +81,7 @@ namespace WashApp.RestServer
             var user = Authenticate(request.Headers["Authorization"]);
             if (user == null)
             {
-                return Error(401, "wrong user name or password", resource);
+                return Error(401, "wrong user name or password");
             }
 
             switch (resource)
@@ -104,7 +104,7 @@ namespace WashApp.RestServer
                     var list = data["whiteList"][query["vendor"] ?? ""];
                     if (list == null)
                     {
-                        return Error(404, "unknown vendor " + query["vendor"], resource);
+                        return Error(404, "unknown vendor " + query["vendor"]);
                     }
                     var entries = list.AsArray().Where(e => (string)e["action"] == "ADD").Select(e => (JsonNode)(string)e["entry"]).ToArray();
                     var whiteList = Element("whiteList", new JsonArray(entries));
@@ -118,7 +118,7 @@ namespace WashApp.RestServer
                 case "blueCodeCharges":
                     return Charge(query, resource);
                 default:
-                    return Error(404, "unknown resource " + resource, resource);
+                    return Error(404, "unknown resource " + resource);
             }
         }
 
@@ -138,7 +138,7 @@ namespace WashApp.RestServer
             var contract = user["contracts"].AsArray().FirstOrDefault(c => c["vendor"].ToString() == query["vendorId"]);
             if (contract == null)
             {
-                return Error(404, "no contract with vendor " + query["vendorId"], resource);
+                return Error(404, "no contract with vendor " + query["vendorId"]);
             }
             if (!long.TryParse(query["amount"], NumberStyles.None, CultureInfo.InvariantCulture, out var cents) || cents <= 0)
             {
@@ -210,12 +210,8 @@ namespace WashApp.RestServer
             return Elements(element);
         }
 
-        /// <summary>{status, message}, with an element that carries no error, as the payment calls read it.</summary>
-        static (int, JsonNode) Error(int status, string message, string resource) => (status, new JsonObject
-        {
-            ["status"] = status,
-            ["message"] = message,
-            ["elements"] = new JsonArray(new JsonObject { ["resource"] = resource }),
-        });
+        /// <summary>A plain {status, message} error.</summary>
+        static (int, JsonNode) Error(int status, string message) =>
+            (status, new JsonObject { ["status"] = status, ["message"] = message });
     }
 }

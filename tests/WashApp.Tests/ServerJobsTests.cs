@@ -126,6 +126,7 @@ namespace WashApp.Tests
             await client.BlueCodeAuthorization(db, "250", "119", "CB-1", "7");
             // Unencoded, the '#' would end the query before the token.
             Assert.Equal("INVALID_BARCODE", client.BlueCodeCharge(db, "98#65")["errorCode"]);
+            Assert.Equal("401", Client("wrong").BlueCodeCharge(db, "98765")["status"]);
         }
 
         [Fact]
