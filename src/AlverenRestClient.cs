@@ -733,15 +733,16 @@ namespace WashApp
 
                                 db.Insert(con);
                             }
-                            // With an empty contract list ElementAt(0) throws
-                            // ArgumentOutOfRangeException. The rows inserted above are already
-                            // written by then.
-                            var latestContract = userContract.ElementAt(0); // hier im Moment nur den ersten Vertrag nehmen
-                            // checkForUpdates("whiteList") builds its URL from this value, so
-                            // login has to succeed first. Before that the value is 0.
-                            currentVendorId = latestContract.vendor;
-                            retValues.Add("vendor", latestContract.vendor.ToString());
-                            retValues.Add("contract", latestContract.id.ToString());
+                            // A user without contracts gets no vendor and contract entries.
+                            if (userContract.Count > 0)
+                            {
+                                var latestContract = userContract.ElementAt(0); // hier im Moment nur den ersten Vertrag nehmen
+                                // checkForUpdates("whiteList") builds its URL from this value, so
+                                // login has to succeed first. Before that the value is 0.
+                                currentVendorId = latestContract.vendor;
+                                retValues.Add("vendor", latestContract.vendor.ToString());
+                                retValues.Add("contract", latestContract.id.ToString());
+                            }
                         }
                     }
                     return retValues;

@@ -57,6 +57,11 @@ namespace WashApp.Tests
 
             var refused = await Client("wrong").login(db);
             Assert.Equal("401", refused["status"]);
+
+            var withoutContracts = await new AlverenRestClient(url, "IMSI-1", "carl", "carl789").login(db);
+            Assert.Equal("9", withoutContracts["id"]);
+            Assert.False(withoutContracts.ContainsKey("vendor"));
+            Assert.Empty(db.Table<Contract>());
         }
 
         [Fact]
