@@ -54,8 +54,9 @@ namespace WashApp
 
                 var user = await client.login(db);
                 Log.Info(Tag, "login: " + Show(user));
+                var vendor = user.GetValueOrDefault("vendor"); // none for a user without contracts
                 db.CreateTable<Userdata>();
-                db.InsertOrReplace(new Userdata { Username = username, VendorId = user.GetValueOrDefault("vendor") });
+                db.InsertOrReplace(new Userdata { Username = username, VendorId = vendor });
 
                 Log.Info(Tag, "master data: " + client.loadMasterData(db));
                 paymentEnvironment = db.Find<AlverenRestClient.Vendor>(client.currentVendorId)?.penv;
@@ -64,7 +65,7 @@ namespace WashApp
                 Log.Info(Tag, "contract update: " + await client.checkForUpdates(db, "userContract"));
                 Log.Info(Tag, "vendor update: " + await client.checkForUpdates(db, "vendor"));
                 Log.Info(Tag, "whitelist update: " + await client.checkForUpdates(db, "whiteList"));
-                Log.Info(Tag, "whitelist: " + client.checkForWhitelist(db, user.GetValueOrDefault("vendor")));
+                Log.Info(Tag, "whitelist: " + client.checkForWhitelist(db, vendor));
                 Log.Info(Tag, "CDRs to send: " + client.sendCDR(db));
 
                 var amount = Intent.GetStringExtra("amount");
@@ -72,7 +73,7 @@ namespace WashApp
                 var barcode = Intent.GetStringExtra("barcode");
                 if (amount != null && cbId != null && barcode != null)
                 {
-                    var authorization = await client.BlueCodeAuthorization(db, amount, user.GetValueOrDefault("vendor"), cbId, user["id"]);
+                    var authorization = await client.BlueCodeAuthorization(db, amount, vendor, cbId, user["id"]);
                     Log.Info(Tag, "BlueCode authorization: " + Show(authorization));
                     if (!authorization.ContainsKey("errorCode"))
                     {
