@@ -59,15 +59,15 @@ namespace WashApp
         {
             var retValue = "";
             // Create the request for whitelisted/blocked imsi's
-            var requestAddresses = new RestRequest("/api/rest/v2.0/whiteList?vendor="+vendorId, Method.GET);
-            requestAddresses.AddHeader("appId", imsi);
-            IRestResponse<AlverenResponse> response2 = client.Execute<AlverenResponse>(requestAddresses);
+            var request = new RestRequest("/api/rest/v2.0/whiteList?vendor="+vendorId, Method.GET);
+            request.AddHeader("appId", imsi);
+            IRestResponse<AlverenResponse> response = client.Execute<AlverenResponse>(request);
 
-            if (response2.ResponseStatus == ResponseStatus.Completed)
+            if (response.ResponseStatus == ResponseStatus.Completed)
             {
-                if (response2.StatusCode == System.Net.HttpStatusCode.OK)
+                if (response.StatusCode == System.Net.HttpStatusCode.OK)
                 {
-                    foreach (Element e in response2.Data.elements)
+                    foreach (Element e in response.Data.elements)
                     {
                         // The table is replaced only when a whiteList element is present.
                         // Otherwise it is left as is and "" is returned.
@@ -96,7 +96,7 @@ namespace WashApp
                 }
                 else
                 {
-                    var jsonObject = RestSharp.SimpleJson.DeserializeObject<MyHttpError>(response2.Content);
+                    var jsonObject = RestSharp.SimpleJson.DeserializeObject<MyHttpError>(response.Content);
                     retValue = "error: " + jsonObject.status.ToString() + " - " + jsonObject.message;
                 }
             }
@@ -104,7 +104,7 @@ namespace WashApp
             {
                 // Unlike the payment and login calls, a transport failure here is returned as text
                 // instead of thrown.
-                retValue = response2.ErrorMessage;
+                retValue = response.ErrorMessage;
                 return retValue;
             }
 
