@@ -522,16 +522,16 @@ namespace WashApp
                         if ((el.resource == "blueCodeAuthorizations") || (el.resource == "blueCodeCharges"))
                         {
                             var blueCodeResult = RestSharp.SimpleJson.DeserializeObject<BlueCodeChargeResponse>(el.data);
-                            var BlueCodeCharge = RestSharp.SimpleJson.DeserializeObject<BlueCodeError>(el.error);
+                            var blueCodeError = RestSharp.SimpleJson.DeserializeObject<BlueCodeError>(el.error);
                             // A null error code is the success signal. Otherwise the error fields
                             // are returned instead of the charge result.
-                            if (BlueCodeCharge.code == null)
+                            if (blueCodeError.code == null)
                             {
                                 returnValues = blueCodeResult.toDict();
                             }
                             else
                             {
-                                returnValues = BlueCodeCharge.toDict();
+                                returnValues = blueCodeError.toDict();
                             }
                         }
                     }
