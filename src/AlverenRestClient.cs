@@ -482,7 +482,6 @@ namespace WashApp
                 cbId = bluecodeAuthVars[0].cbId;
                 vendorId = bluecodeAuthVars[0].vendorId;
                 orderId = bluecodeAuthVars[0].orderID;
-                cbId = bluecodeAuthVars[0].cbId;
                 userId = bluecodeAuthVars[0].userId;
             }
 
